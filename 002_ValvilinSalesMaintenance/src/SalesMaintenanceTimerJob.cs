@@ -143,7 +143,7 @@ public sealed class SalesMaintenanceTimerJob : ITimerJob
         // 6th, because the check is >= on whole days.
         if (activityAt is null || (today - activityAt.Value.Date).TotalDays >= silenceDays)
         {
-            reasons.Add($"тишина больше {silenceDays} дн.");
+            reasons.Add($"тишина больше {silenceDays} дн");
         }
 
         return reasons.Count == 0 ? null : string.Join(", ", reasons) + ".";
