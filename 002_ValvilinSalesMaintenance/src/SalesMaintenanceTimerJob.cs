@@ -249,7 +249,7 @@ public sealed class SalesMaintenanceTimerJob : ITimerJob
             int closed = deals.Count(d =>
                 Same(d.GetPerson("owner").FirstOrDefault()?.Id, employeeId)
                 && InPeriod(d.GetDate("close_on"), start, period)
-                && Find(stages, d.GetLookup("stage"))?.GetString("outcome") is "win" or "loss");
+                && Find(stages, d.GetLookup("stage"))?.GetString("outcome")?.ToLowerInvariant() is "win" or "loss");
             return closed > 0 ? Math.Round(100.0 * won.Count / closed, 1) : 0;
         }
 

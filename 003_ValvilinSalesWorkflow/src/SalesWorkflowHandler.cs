@@ -68,7 +68,7 @@ public sealed class SalesWorkflowHandler : IEventReceiver
         {
             // If the snapshot no longer matches any loaded stage, the deal falls back to the
             // lowest-ordered open stage.
-            var back = stages.FirstOrDefault(s => Same(RefOf(s), snapshot)) ?? FirstOpen(stages);
+            var back = stages.FirstOrDefault(s => Same(RefOf(s), snapshot) || Same(s.Guid.ToString(), snapshot)) ?? FirstOpen(stages);
             if (back == null)
                 return Skip(api, "no stage to restore");
             var backId = RefOf(back);

@@ -45,6 +45,26 @@ public class SalesWorkflowHandlerTests
     }
 
     [Fact]
+    public async Task LostDealGoesBackToStageSnapshottedByGuid()
+    {
+        const string Offer = "20000000-0000-0000-0000-000000000004";
+        PortalLists lists = Lists(
+            (Stages, $$"""
+                [{"id":1,"title":"Переговоры","outcome":"open","sort_order":1},
+                 {"id":3,"title":"Проиграна","outcome":"loss","sort_order":3},
+                 {"id":4,"guid":"{{Offer}}","title":"Предложение","outcome":"open","sort_order":2}]
+                """),
+            (Deals, $$"""[{"id":1,"title":"Сделка 1","stage":{{Lookup(Offer)}},"owner":{{Person(Ivan)}}}]"""));
+
+        await Handle(lists, Deals, 1);
+        PortalListItem deal = await lists.Item(Deals, 1);
+        deal["stage"] = new Dictionary<string, object?> { ["itemId"] = "3", ["display"] = "3" };
+        await deal.UpdateAsync(default);
+
+        Assert.Equal("4", (await Handle(lists, Deals, 1)).GetProperty("stage").GetString());
+    }
+
+    [Fact]
     public async Task OwnerChangeWritesOneHandoffNote()
     {
         PortalLists lists = Lists((Deals, $"[{Deal(1, 1, Maria, $",\"stage_snapshot\":\"1\",\"owner_snapshot\":\"{Ivan}\"")}]"));
