@@ -54,12 +54,7 @@ public class SalesWorkflowHandlerTests
                  {"id":3,"title":"Проиграна","outcome":"loss","sort_order":3},
                  {"id":4,"guid":"{{Offer}}","title":"Предложение","outcome":"open","sort_order":2}]
                 """),
-            (Deals, $$"""[{"id":1,"title":"Сделка 1","stage":{{Lookup(Offer)}},"owner":{{Person(Ivan)}}}]"""));
-
-        await Handle(lists, Deals, 1);
-        PortalListItem deal = await lists.Item(Deals, 1);
-        deal["stage"] = new Dictionary<string, object?> { ["itemId"] = "3", ["display"] = "3" };
-        await deal.UpdateAsync(default);
+            (Deals, $"[{Deal(1, 3, Ivan, $",\"stage_snapshot\":\"{Offer}\"")}]"));
 
         Assert.Equal("4", (await Handle(lists, Deals, 1)).GetProperty("stage").GetString());
     }
