@@ -322,7 +322,7 @@ public sealed class SalesMaintenanceTimerJob : ITimerJob
         PortalListItem row = rows[0];
         // A fractional value is truncated, and anything below 1 is raised to 1, so silence is
         // never zero or negative.
-        int silence = (int)(row.GetNumber("silence_days") ?? 5);
+        int silence = (int)(row.GetNumber("silence_days") ?? SalesJobSettings.Default.SilenceDays);
         if (silence < 1)
         {
             silence = 1;
@@ -352,7 +352,7 @@ public sealed class SalesMaintenanceTimerJob : ITimerJob
     private static PortalListItem? Find(IReadOnlyList<PortalListItem> rows, PortalLookupValue? lookup)
         => lookup is null || string.IsNullOrWhiteSpace(lookup.ItemId)
             ? null
-            : rows.FirstOrDefault(r => Same(RefOf(r), lookup.ItemId) || Same(r.Guid.ToString(), lookup.ItemId));
+            : rows.FirstOrDefault(r => Same(PreferRef(r), lookup.ItemId) || Same(r.Guid.ToString(), lookup.ItemId));
 
     private static Dictionary<string, object?> Person(PortalPersonValue person) => new()
     {
@@ -372,8 +372,6 @@ public sealed class SalesMaintenanceTimerJob : ITimerJob
     /// </summary>
     private static string PreferRef(PortalListItem item)
         => item.Id > 0 ? item.Id.ToString() : string.IsNullOrWhiteSpace(item.ItemRef) ? item.Guid.ToString() : item.ItemRef;
-
-    private static string RefOf(PortalListItem item) => PreferRef(item);
 
     /// <summary>
     /// Null and empty strings are treated as equal.

@@ -137,15 +137,15 @@ public sealed class SalesWorkflowHandler : IEventReceiver
         if (cfg.ActivitiesListId == Guid.Empty)
             return;
         var owner = deal.GetPerson("owner").FirstOrDefault();
-        var a = await api.Lists.NewListItemAsync(cfg.ActivitiesListId, ct);
-        a["title"] = "Передача сделки";
-        a["deal"] = Lookup(RefOf(deal), deal.GetString("title") ?? "Сделка");
-        a["kind"] = "Заметка";
-        a["body"] = "Сделка передана другому ответственному";
-        a["happened_at"] = DateTime.UtcNow.ToString("O");
+        var note = await api.Lists.NewListItemAsync(cfg.ActivitiesListId, ct);
+        note["title"] = "Передача сделки";
+        note["deal"] = Lookup(RefOf(deal), deal.GetString("title") ?? "Сделка");
+        note["kind"] = "Заметка";
+        note["body"] = "Сделка передана другому ответственному";
+        note["happened_at"] = DateTime.UtcNow.ToString("O");
         if (owner != null)
         {
-            a["author"] = new Dictionary<string, object?>
+            note["author"] = new Dictionary<string, object?>
             {
                 ["principalType"] = string.IsNullOrWhiteSpace(owner.PrincipalType) ? "user" : owner.PrincipalType,
                 ["id"] = owner.Id,
@@ -153,7 +153,7 @@ public sealed class SalesWorkflowHandler : IEventReceiver
             };
         }
 
-        await a.CreateAsync(ct);
+        await note.CreateAsync(ct);
     }
 
     private static async Task<IReadOnlyList<PortalListItem>> LoadStagesAsync(IReceiverApi api, SalesConfig cfg, CancellationToken ct)
@@ -197,7 +197,7 @@ public sealed class SalesWorkflowHandler : IEventReceiver
     {
         if (item.Id > 0)
             return item.Id.ToString();
-        return string.IsNullOrWhiteSpace(item.ItemRef) ? item.Guid.ToString() : item.ItemRef!;
+        return string.IsNullOrWhiteSpace(item.ItemRef) ? item.Guid.ToString() : item.ItemRef;
     }
 
     /// <summary>
